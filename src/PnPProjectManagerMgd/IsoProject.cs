@@ -14,7 +14,6 @@ using System.Xml.Serialization;
 using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.DataLinks;
 using Autodesk.ProcessPower.DataObjects.Synchronization;
-using Autodesk.ProcessPower.DataLinksManager;
 using Autodesk.ProcessPower.ProjectManager;
 using Autodesk.ProcessPower.PlantProjectSettingManager;
 using Autodesk.ProcessPower.PnP3dIsoDbx;
@@ -316,7 +315,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
             string sTemplateXmlFilename = templatePrj.ProjectXmlFile; // Check the project FILE, not the cached drawing file.
 
             // Define the project files to be created
-            string sProjectDataCompressedFile = string.Format("{0}\\{1}", sProjectDir, "Iso.dcf");
+            string sProjectDataCompressedFile = Path.Combine(sProjectDir, "Iso.dcf");
 
             try
             {
@@ -331,7 +330,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 
                 // Copy the XML file out to the project config folder
                 string sProjectXmlFilename = Path.GetFileName(sTemplateXmlFilename);
-                string sNewTemplateXmlFilename = string.Format("{0}\\{1}", sProjectDir, sProjectXmlFilename);
+                string sNewTemplateXmlFilename = Path.Combine(sProjectDir, sProjectXmlFilename);
                 File.Copy(sTemplateXmlFilename, sNewTemplateXmlFilename, overwrite: true);
 
                 string sSourceProjectFile = sNewTemplateXmlFilename;

@@ -110,7 +110,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 
 			PipingProject prjTemplate = (PipingProject)settings.Template;
 			string projectTemplatePath = prjTemplate.ProjectXmlFile;
-			string projectCachePath =String.Format ("{0}\\{1}", projectFolder, "Piping.dcf");
+			string projectCachePath =Path.Combine(projectFolder, "Piping.dcf");
 			string projectSCPTemplateFile = prjTemplate.DefaultConnectorsConfigFile;
 			string projectPipeBendTemplateFile = prjTemplate.PipeBendConfigFile;
 			string projectPipXmlTemplateFile = prjTemplate.ToolPaletteDirectory + "\\" + "AcPpAssetToolCatalog.atc";
@@ -126,20 +126,20 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 				}
 
 				string strFile = Path.GetFileName (projectTemplatePath);
-				string projectFileDest = String.Format ("{0}\\{1}", projectFolder, strFile);
+				string projectFileDest = Path.Combine(projectFolder, strFile);
 				File.Copy(projectTemplatePath, projectFileDest, true);
 
 				projectTemplatePath = projectFileDest;
 
 				strFile = "Piping.dcfx";
-				projectFileDest = String.Format("{0}\\{1}", projectFolder, strFile);
+				projectFileDest = Path.Combine(projectFolder, strFile);
 				strFile = "DefaultConnectorsConfig.xml";
-				projectFileDest = String.Format("{0}\\{1}", projectFolder, strFile);
+				projectFileDest = Path.Combine(projectFolder, strFile);
 				File.Copy(projectSCPTemplateFile, projectFileDest, true);
 				projectSCPTemplateFile = projectFileDest;
 
 				strFile = Path.GetFileName (projectPipeBendTemplateFile);
-				projectFileDest = String.Format ("{0}\\{1}", projectFolder, strFile);
+				projectFileDest = Path.Combine(projectFolder, strFile);
 				File.Copy(projectPipeBendTemplateFile, projectFileDest, true);
 				projectPipeBendTemplateFile = projectFileDest;
 
@@ -160,7 +160,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 
 			
 				project.ProjectDirectory = projectFolder;
-				project.SymbolAndStyleCacheFile =String.Format("{0}\\projSymbolStyle.dwg", projectFolder);
+				project.SymbolAndStyleCacheFile =Path.Combine(projectFolder, "projSymbolStyle.dwg");
 				project.ProjectDwgDirectory = projectDwgFolder;
 				project.ToolPaletteDirectory = prjTemplate.ToolPaletteDirectory;
 				project.DataCacheFile = projectCachePath;

@@ -1,0 +1,75 @@
+using System;
+using System.IO;
+using Autodesk.ProcessPower.P3dProjectParts;
+using Autodesk.ProcessPower.PlantInstance;
+using Autodesk.ProcessPower.ProjectManager;
+using Xunit;
+
+namespace Autodesk.ProcessPower.P3dProjectParts.Tests
+{
+    /// <summary>Does the host's part for a test: a plant project in a new folder, its parts made from the shipped templates.</summary>
+    internal sealed class TestHost : IDisposable
+    {
+        public TestHost()
+        {
+            Folder = Path.Combine(Path.GetTempPath(), "p3d-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder);
+            Plant = new PlantProject("Plant", Folder);
+        }
+
+        public string Folder { get; private set; }
+        public PlantProject Plant { get; private set; }
+
+        public string PathOf(params string[] parts) { return Path.Combine(Folder, Path.Combine(parts)); }
+
+        public string Write(string text, params string[] parts)
+        {
+            string file = PathOf(parts);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, text);
+            return file;
+        }
+
+        private T Create<T>(PnPProjectPartFactory factory, string part, string xml) where T : Project
+        {
+            Project template = factory.CreateInstance();
+            Assert.True(template.Open(Path.Combine(AppContext.BaseDirectory, "Templates", part, xml)));
+            return (T)factory.CreateProject(new CreateProjectSettings
+            {
+                Name = "Plant",
+                Description = part + " project",
+                ProjectFolder = Folder,
+                DrawingFolder = Folder,
+                Template = template,
+                Owner = Plant
+            });
+        }
+
+        public PipingProject CreatePiping() { return Create<PipingProject>(new PipingPartFactory(), "Piping", "Piping.xml"); }
+
+        public IsoProject CreateIso() { return Create<IsoProject>(new IsoPartFactory(), "Iso", "Iso.xml"); }
+
+        /// <summary>Saves and closes a project and opens it again as the host does.</summary>
+        public T Reopen<T>(T project) where T : Project
+        {
+            project.Save();
+            project.Close();
+            PnPProjectPartFactory factory = project is PipingProject ? (PnPProjectPartFactory)new PipingPartFactory() : new IsoPartFactory();
+            T opened = (T)factory.CreateInstance();
+            opened.OwnerPlantProject = Plant;
+            Assert.True(opened.Open(project.ProjectXmlFile));
+            return opened;
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                Directory.Delete(Folder, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+    }
+}
