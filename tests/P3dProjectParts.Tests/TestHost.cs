@@ -30,10 +30,12 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
             return file;
         }
 
-        private T Create<T>(PnPProjectPartFactory factory, string part, string xml) where T : Project
+        private T Create<T>(PnPProjectPartFactory factory, string part, string xml, Action<T> prepareTemplate) where T : Project
         {
-            Project template = factory.CreateInstance();
+            T template = (T)factory.CreateInstance();
             Assert.True(template.Open(Path.Combine(AppContext.BaseDirectory, "Templates", part, xml)));
+            if (prepareTemplate != null)
+                prepareTemplate(template);
             return (T)factory.CreateProject(new CreateProjectSettings
             {
                 Name = "Plant",
@@ -45,9 +47,12 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
             });
         }
 
-        public PipingProject CreatePiping() { return Create<PipingProject>(new PipingPartFactory(), "Piping", "Piping.xml"); }
+        public PipingProject CreatePiping(Action<PipingProject> prepareTemplate = null)
+        {
+            return Create(new PipingPartFactory(), "Piping", "Piping.xml", prepareTemplate);
+        }
 
-        public IsoProject CreateIso() { return Create<IsoProject>(new IsoPartFactory(), "Iso", "Iso.xml"); }
+        public IsoProject CreateIso() { return Create<IsoProject>(new IsoPartFactory(), "Iso", "Iso.xml", null); }
 
         /// <summary>Saves and closes a project and opens it again as the host does.</summary>
         public T Reopen<T>(T project) where T : Project

@@ -1592,7 +1592,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 				if(string.Equals(scheme, row[col1] as string)
 					&& string.Equals(propVal, row[col2] as string))
 				{
-					if(CheckRowValueEqual(row, col3, color) == true)	//same value, do nothing
+					if(CheckRowValueEqual(row, col3, str) == true)	//same value, do nothing
 						continue;
 
 					row[col3] = str;
