@@ -2534,7 +2534,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 
 			try
 			{
-				using (item1Info.OpenWrite())
+				using (item1Info.Open(FileMode.Open, FileAccess.Write))
 				{
 				}
 			}
@@ -2546,7 +2546,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 			FileInfo item2Info = new FileInfo (olddata);
 			try
 			{
-				using (item2Info.OpenWrite())
+				using (item2Info.Open(FileMode.Open, FileAccess.Write))
 				{
 				}
 			}
@@ -2629,7 +2629,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 			FileInfo specInfo = new FileInfo (oldSpecName);
 			try
 			{
-				using (specInfo.OpenWrite())
+				using (specInfo.Open(FileMode.Open, FileAccess.Write))
 				{
 				}
 			}
@@ -2641,7 +2641,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 			FileInfo dataInfo = new FileInfo (olddata);
 			try
 			{
-				using (dataInfo.OpenWrite())
+				using (dataInfo.Open(FileMode.Open, FileAccess.Write))
 				{
 				}
 			}
