@@ -246,7 +246,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
                     //
                     findExpr = String.Format("{0} in ({1}) and {2}={3}",
                                              PnPDatabase.ToSQLIdentifier("PnPDrawingGuid"),
-                                             PnPDatabase.ToSQLLiteral(builder),
+                                             builder,
                                              PnPDatabase.ToSQLIdentifier("Value"),
                                              PnPDatabase.ToSQLLiteral(isoStyle));
 

@@ -96,9 +96,9 @@ namespace Autodesk.ProcessPower.DataObjects
             return "[" + name.Replace("]", "\\]") + "]";
         }
 
-        public static string ToSQLLiteral(object value)
+        public static string ToSQLLiteral(string value)
         {
-            return "'" + Convert.ToString(value, CultureInfo.InvariantCulture).Replace("'", "''") + "'";
+            return "'" + value.Replace("'", "''") + "'";
         }
 
         public PnPRow GetRow(int rowId)
