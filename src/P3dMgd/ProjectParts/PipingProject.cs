@@ -4010,7 +4010,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 						{
 							diffs.SupportFileConflicts.Add (file, new FileConflict()
 							                                {	Name = file, 
-								Type = ConflictType.eAdded, 
+								Type = ConflictType.eDeleted, 
 								TargetName = annoInfo,
 								Category = ConflictCategory.SupportFile
 							});
