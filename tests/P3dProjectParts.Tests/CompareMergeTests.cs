@@ -7,6 +7,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.P3dConnectionManager;
 using Autodesk.ProcessPower.P3dProjectParts;
+using Autodesk.ProcessPower.PartsRepository.Specification;
 using Autodesk.ProcessPower.ProjectManager;
 using Autodesk.ProcessPower.Styles;
 using Xunit;
@@ -167,6 +168,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
                 Assert.Equal(Read(theirs, "PipeBendConfig.xml"), Read(mine, "PipeBendConfig.xml"));
                 Assert.Equal(new[] { "CS150", "SS300" }, project.GetSpecNames().Cast<string>().OrderBy(s => s));
                 Assert.Equal("cs new", Read(mine, "Spec Sheets", "CS150.pspc"));
+                Assert.Contains("CS150", SpecManager.GetSpecManager().ReleasedSpecs);
             }
         }
 
@@ -199,11 +201,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
             using (TestHost theirs = new TestHost())
             {
                 PipingProject project = mine.CreatePiping(), other = theirs.CreatePiping();
-                PnPTable values = other.DataLinksManager.GetPnPDatabase().Tables["PnPPickListValues"];
-                PnPRow value = values.NewRow();
-                value["PickListName"] = "NominalDiameter";
-                value["Value"] = "6\"";
-                values.Rows.Add(value);
+                TestHost.AddRow(other.DataLinksManager.GetPnPDatabase(), "PnPPickListValues", "PickListName", "NominalDiameter", "Value", "6\"");
                 other.CreateColorLayerScheme("Plan");
                 project.CreateColorLayerScheme("Plan");
                 project.UpdateColorByProp("Plan", "Spec");

@@ -116,9 +116,9 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
             }
         }
 
-        /// <summary>An iso project with a style (its config, settings referring to a shared file, a PCF, a drawing),
-        /// a folder that is no style, and a common config file.</summary>
-        private static IsoProject IsoWithStyle(TestHost host, string style)
+        /// <summary>An iso project put on the server, with a style (its config, settings referring to a shared file,
+        /// a PCF, a drawing), a folder that is no style, and a common config file.</summary>
+        private static IsoProject IsoOnServer(TestHost host, DocumentServer srv, string style)
         {
             IsoProject iso = host.CreateIso();
             host.Write("config", "Isometric", "IsoSkeyAcadBlockMap.xml");
@@ -128,6 +128,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
             bool same = false;
             PnPSyncConflicts conflicts = null;
             iso.GetFingerprintGuid(host.PathOf("Isometric", style, "ProdIsos", "Drawings", "L1.dwg"), "L1", ref same, ref conflicts);
+            iso.Save();
+            iso.EnableDocumentManagement(srv, srv.GetDocFolder(string.Empty));
             return iso;
         }
 
@@ -163,9 +165,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
             using (TestHost other = new TestHost())
             {
                 DocumentServer srv = Vault(host);
-                IsoProject iso = IsoWithStyle(host, "Final");
-                iso.Save();
-                iso.EnableDocumentManagement(srv, srv.GetDocFolder(string.Empty));
+                IsoProject iso = IsoOnServer(host, srv, "Final");
                 Assert.All(IsoFiles("Final"), f => Assert.NotNull(srv.GetDocFile(f)));
                 Assert.Null(srv.GetDocFolder(Path.Combine("Isometric", "Junk")));
                 List<string> listed = iso.CollectProjectFilesForDocUpload();
@@ -190,8 +190,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
             using (TestHost host = new TestHost())
             {
                 DocumentServer srv = Vault(host);
-                IsoProject iso = IsoWithStyle(host, "Final");
-                iso.EnableDocumentManagement(srv, srv.GetDocFolder(string.Empty));
+                IsoProject iso = IsoOnServer(host, srv, "Final");
                 AddStyle(host, "Spool");
                 PnPSyncConflicts conflicts;
                 iso.SubmitProjectItems(srv, "new style", null, out conflicts);
@@ -206,8 +205,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
             using (TestHost host = new TestHost())
             {
                 DocumentServer srv = Vault(host);
-                IsoProject iso = IsoWithStyle(host, "Final");
-                iso.EnableDocumentManagement(srv, srv.GetDocFolder(string.Empty));
+                IsoProject iso = IsoOnServer(host, srv, "Final");
                 host.Write("changed", "Isometric", "Final", "Iso.atr");
                 host.Write("changed", "Isometric", "Shared", "Title.dwg");
                 host.Write("template", "Isometric", "Final", "Iso.dwt");

@@ -49,14 +49,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
             public Database Dwg;
             public int DwgId, Pipe, LineGroup, EmptyLineGroup;
 
-            public int AddRow(string table, params object[] values)
-            {
-                PnPRow row = Db.Tables[table].NewRow();
-                for (int i = 0; i < values.Length; i += 2)
-                    row[(string)values[i]] = values[i + 1];
-                Db.Tables[table].Rows.Add(row);
-                return row.RowId;
-            }
+            public int AddRow(string table, params object[] values) { return TestHost.AddRow(Db, table, values); }
 
             public object[] Record(string dictionary, string key)
             {

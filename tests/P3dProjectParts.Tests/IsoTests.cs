@@ -15,15 +15,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
         private static string AddDrawing(IsoProject iso, string name, params string[] properties)
         {
             string guid = iso.FindProjectItem(iso.DataLinksManager.CreateItem("DWG", name)).Guid;
-            PnPTable table = iso.DataLinksManager.GetPnPDatabase().Tables["PnPDrawingCustomProperties"];
             for (int i = 0; i < properties.Length; i += 2)
-            {
-                PnPRow row = table.NewRow();
-                row["Name"] = properties[i];
-                row["Value"] = properties[i + 1];
-                row["PnPDrawingGuid"] = guid;
-                table.Rows.Add(row);
-            }
+                TestHost.AddRow(iso.DataLinksManager.GetPnPDatabase(), "PnPDrawingCustomProperties", "Name", properties[i], "Value", properties[i + 1], "PnPDrawingGuid", guid);
             return guid;
         }
 

@@ -12,15 +12,6 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
 {
     public class ResolverTests
     {
-        private static int AddRow(PnPDatabase db, string table, params object[] values)
-        {
-            PnPRow row = db.Tables[table].NewRow();
-            for (int i = 0; i < values.Length; i += 2)
-                row[(string)values[i]] = values[i + 1];
-            db.Tables[table].Rows.Add(row);
-            return row.RowId;
-        }
-
         private static string Suggest(PipingProject project, string table, int rowId)
         {
             TagRegistryEventArgs e = new TagRegistryEventArgs(TagRegistryAction.eGenerateTagSuggestion, "PnPTagRegistry", table, "Tag", "N-1", rowId);
@@ -35,10 +26,10 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
             {
                 PipingProject project = host.CreatePiping();
                 PnPDatabase db = project.DataLinksManager.GetPnPDatabase();
-                int owned = AddRow(db, "Nozzle", "Tag", "N-1");
-                int loose = AddRow(db, "Nozzle", "Tag", "N-1");
-                int pipe = AddRow(db, "Pipe", "Spec", "CS150");
-                AddRow(db, "AssetOwnership", "Owner", pipe, "Owned", owned);
+                int owned = TestHost.AddRow(db, "Nozzle", "Tag", "N-1");
+                int loose = TestHost.AddRow(db, "Nozzle", "Tag", "N-1");
+                int pipe = TestHost.AddRow(db, "Pipe", "Spec", "CS150");
+                TestHost.AddRow(db, "AssetOwnership", "Owner", pipe, "Owned", owned);
                 project = host.Reopen(project);
 
                 Assert.Equal("N-1_" + pipe, Suggest(project, "Nozzle", owned));
@@ -54,9 +45,9 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
             {
                 PipingProject project = host.CreatePiping();
                 PnPDatabase db = project.DataLinksManager.GetPnPDatabase();
-                int owned = AddRow(db, "Nozzle", "Tag", "N-1");
-                int loose = AddRow(db, "Nozzle", "Tag", "N-2");
-                AddRow(db, "AssetOwnership", "Owner", 77, "Owned", owned);
+                int owned = TestHost.AddRow(db, "Nozzle", "Tag", "N-1");
+                int loose = TestHost.AddRow(db, "Nozzle", "Tag", "N-2");
+                TestHost.AddRow(db, "AssetOwnership", "Owner", 77, "Owned", owned);
                 PnPSyncDirectFilteredConflictResolver resolver = project.LocalWorkspaceConflictResolver;
                 Assert.IsType<PipingLocalWorkspaceConflictResolver>(resolver);
 
@@ -66,12 +57,14 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
                     new PnPSyncConflict(PnPSyncObjectType.TableItem, PnPSyncConflictType.AddedOnServer, null, new PnPSyncDbId("Pipe", 6), null, null)
                 };
                 Assert.True(resolver.StartResolving(conflicts));
+                Assert.True(resolver.IsResolving);
                 foreach (PnPSyncConflict conflict in conflicts)
                     resolver.Resolve(conflict);
                 Assert.Equal("N-1_77", resolver.MakeRegistryTag(owned, "Nozzle", "N-1"));
                 Assert.Equal("N-2?", resolver.MakeRegistryTag(loose, "Nozzle", "N-2"));
                 Assert.Equal("P-1", resolver.MakeRegistryTag(owned, "Pipe", "P-1"));
                 resolver.DoneResolving(conflicts, false);
+                Assert.False(resolver.IsResolving);
                 resolver.Cleanup();
                 Assert.True(conflicts[0].Resolved);
                 Assert.False(conflicts[1].Resolved);
@@ -88,7 +81,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
                 PnPDatabase client = PnPDatabase.Load(Path.Combine(AppContext.BaseDirectory, "Templates", "Piping", "Piping.dcf"));
                 PnPSyncItemProvider clientItems = new PnPSyncItemProvider(client), serverItems = new PnPSyncItemProvider(server);
                 Func<string, string, PnPSyncConflict> added = (table, tag) => new PnPSyncConflict(PnPSyncObjectType.TableItem, PnPSyncConflictType.AddedOnClient,
-                    new PnPSyncDbId(table, AddRow(client, table, "Tag", tag)), null, clientItems, serverItems);
+                    new PnPSyncDbId(table, TestHost.AddRow(client, table, "Tag", tag)), null, clientItems, serverItems);
                 PnPSyncConflict tagged = added("Nozzle", "N-1"), unsure = added("Nozzle", "N-2?"), empty = added("Nozzle", null);
                 PnPSyncConflict lineGroup = new PnPSyncConflict(PnPSyncObjectType.TableItem, PnPSyncConflictType.AddedOnServer, null, new PnPSyncDbId("P3dLineGroup", 9), clientItems, serverItems);
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.P3dProjectParts;
 using Autodesk.ProcessPower.PlantInstance;
 using Autodesk.ProcessPower.ProjectManager;
@@ -19,6 +20,16 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
 
         public string Folder { get; private set; }
         public PlantProject Plant { get; private set; }
+
+        /// <summary>Adds a row with the given column values (name, value, name, value, ...); answers its row id.</summary>
+        public static int AddRow(PnPDatabase db, string table, params object[] values)
+        {
+            PnPRow row = db.Tables[table].NewRow();
+            for (int i = 0; i < values.Length; i += 2)
+                row[(string)values[i]] = values[i + 1];
+            db.Tables[table].Rows.Add(row);
+            return row.RowId;
+        }
 
         public string PathOf(params string[] parts) { return Path.Combine(Folder, Path.Combine(parts)); }
 

@@ -11,13 +11,13 @@ using Autodesk.ProcessPower.Styles;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum OpenMode { ForRead, ForWrite, ForNotify }
+    public enum OpenMode { ForRead, ForWrite }
 
     public enum DxfCode { Text = 1, Int16 = 70, Int32 = 90, Int64 = 160, Real = 40 }
 
     public enum DwgVersion { Current }
 
-    public enum DuplicateRecordCloning { Ignore, Replace }
+    public enum DuplicateRecordCloning { Ignore }
 
     public struct ObjectId : IEquatable<ObjectId>
     {
@@ -251,7 +251,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public TransactionManager TransactionManager { get; private set; }
         public ObjectId NamedObjectsDictionaryId { get; private set; }
         public string FingerprintGuid { get; set; }
-        public string Filename { get; private set; }
 
         internal ObjectId AddObject(DBObject obj)
         {
@@ -294,7 +293,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             FingerprintGuid = (string)root.Attribute("FingerprintGuid");
             NamedObjectsDictionaryId = AddObject(new DBDictionary());
             ReadDictionary(root, (DBDictionary)GetObject(NamedObjectsDictionaryId));
-            Filename = fileName;
         }
 
         public void SaveAs(string fileName, DwgVersion version)
@@ -302,7 +300,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             XElement root = new XElement("Drawing", new XAttribute("FingerprintGuid", FingerprintGuid ?? string.Empty));
             WriteDictionary(root, (DBDictionary)GetObject(NamedObjectsDictionaryId));
             root.Save(fileName);
-            Filename = fileName;
         }
 
         private void ReadDictionary(XElement element, DBDictionary dict)

@@ -56,7 +56,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 
 namespace Autodesk.AutoCAD.Colors
 {
-    public enum ColorMethod : byte { ByLayer = 192, ByBlock = 193, ByColor = 194, ByAci = 195, None = 200 }
+    public enum ColorMethod : byte { ByAci = 195 }
 
     public class Color
     {

@@ -13,7 +13,7 @@ using Autodesk.ProcessPower.ProjectManager;
 
 namespace Autodesk.ProcessPower.DataLinks
 {
-    public enum DrawingEventType { eOpened, eClosed, eVersionChanged }
+    public enum DrawingEventType { eVersionChanged }
 
     public class DrawingEventArgs : EventArgs
     {

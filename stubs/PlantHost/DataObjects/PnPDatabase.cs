@@ -4,7 +4,6 @@
 // (PnPTimestamp) that grows whenever the row changes. A table names the table it derives from in its
 // "BaseTable" property; a relationship table is marked by its "Relationship" property.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Data;
@@ -16,7 +15,6 @@ namespace Autodesk.ProcessPower.DataObjects
 {
     public class PnPDatabaseLink
     {
-        public string ConnectionString { get; set; }
     }
 
     public class PnPRowIdArray : LinkedList<int>
@@ -164,7 +162,7 @@ namespace Autodesk.ProcessPower.DataObjects
         }
     }
 
-    public class PnPTableCollection : IEnumerable<PnPTable>
+    public class PnPTableCollection
     {
         private readonly PnPDatabase m_db;
 
@@ -179,13 +177,6 @@ namespace Autodesk.ProcessPower.DataObjects
         {
             get { return Contains(name) ? m_db.Wrap(m_db.Data.Tables[name]) : null; }
         }
-
-        public IEnumerator<PnPTable> GetEnumerator()
-        {
-            return m_db.Data.Tables.Cast<DataTable>().Select(t => m_db.Wrap(t)).GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
     public class PnPTable
@@ -377,8 +368,6 @@ namespace Autodesk.ProcessPower.DataObjects
         {
             m_table = table;
         }
-
-        public string Name { get { return m_table.Name; } }
 
         public int[] FindRelatedRows(KeyValuePair<string, int> role, string otherRole)
         {

@@ -6,9 +6,9 @@ using Autodesk.ProcessPower.DataObjects.Synchronization;
 
 namespace Autodesk.ProcessPower.DataObjects.Synchronization
 {
-    public enum PnPSyncObjectType { TableItem, RelationshipItem }
+    public enum PnPSyncObjectType { TableItem }
 
-    public enum PnPSyncConflictType { AddedOnClient, AddedOnServer, ModifiedOnBoth, DeletedOnClient, DeletedOnServer }
+    public enum PnPSyncConflictType { AddedOnClient, AddedOnServer }
 
     public enum PnPSyncDirection { DbToDb }
 

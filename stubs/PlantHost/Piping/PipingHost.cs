@@ -169,7 +169,7 @@ namespace Autodesk.ProcessPower.Styles
             set
             {
                 if (!OwnerId.IsNull && m_name != null)
-                    ((DBDictionary)Database.TransactionManager.StartTransaction().GetObject(OwnerId, OpenMode.ForWrite)).Rename(m_name, value);
+                    ((DBDictionary)Database.GetObject(OwnerId)).Rename(m_name, value);
                 m_name = value;
             }
         }

@@ -65,13 +65,11 @@ namespace Autodesk.ProcessPower.ProjectManager
 
     public class DocVersion
     {
-        internal DocVersion(int number, string storagePath)
+        internal DocVersion(string storagePath)
         {
-            Number = number;
             StoragePath = storagePath;
         }
 
-        public int Number { get; private set; }
         internal string StoragePath { get; private set; }
     }
 
@@ -169,7 +167,7 @@ namespace Autodesk.ProcessPower.ProjectManager
         {
             string versions = Place("versions", file.RelativePath);
             int number = Directory.GetFiles(versions).Length;
-            return new DocVersion(number, Path.Combine(versions, number.ToString()));
+            return new DocVersion(Path.Combine(versions, number.ToString()));
         }
 
         public void DownloadDocVersion(DocFile file, DocVersion version, string localPath)

@@ -83,7 +83,7 @@ namespace Autodesk.ProcessPower.ProjectManager
         public string Name { get; private set; }
     }
 
-    public enum TagRegistryAction { eGenerateTagSuggestion, eValidateTag }
+    public enum TagRegistryAction { eGenerateTagSuggestion }
 
     public class TagRegistryEventArgs : EventArgs
     {
@@ -106,9 +106,9 @@ namespace Autodesk.ProcessPower.ProjectManager
         public string CandidateTagValue { get; set; }
     }
 
-    public enum PnPAuditObjectType { Table, Row }
+    public enum PnPAuditObjectType { Table }
 
-    public enum PnPAuditState { Delete, Repair }
+    public enum PnPAuditState { Delete }
 
     public class PnPProjectAuditionEventArgs : EventArgs
     {
