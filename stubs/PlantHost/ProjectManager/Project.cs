@@ -28,7 +28,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 
         protected DataLinksManager m_dataLinkManager;
         private string m_xmlFile;
-        private DateTime m_xmlWriteTime;
+        private byte[] m_xmlContent;
         private bool m_loaded;
         private readonly List<Tuple<int, string, PnPRowIdArray>> m_acquisitions = new List<Tuple<int, string, PnPRowIdArray>>();
 
@@ -113,10 +113,10 @@ namespace Autodesk.ProcessPower.ProjectManager
             return element == null ? null : element.GetAttribute("relativeDirectoryName");
         }
 
-        /// <summary>Reloads the project XML when its file was written since this project read or wrote it.</summary>
+        /// <summary>Reloads the project XML when its file differs from what this project read or wrote.</summary>
         protected void assertLatestXmlState()
         {
-            if (m_xmlFile == null || !File.Exists(m_xmlFile) || File.GetLastWriteTimeUtc(m_xmlFile) == m_xmlWriteTime)
+            if (m_xmlFile == null || !File.Exists(m_xmlFile) || File.ReadAllBytes(m_xmlFile).SequenceEqual(m_xmlContent))
                 return;
             LoadXmlFile(m_xmlFile);
             ClearProjectSupportFilesCache();
@@ -126,7 +126,7 @@ namespace Autodesk.ProcessPower.ProjectManager
         {
             Load(file);
             m_xmlFile = Path.GetFullPath(file);
-            m_xmlWriteTime = File.GetLastWriteTimeUtc(m_xmlFile);
+            m_xmlContent = File.ReadAllBytes(m_xmlFile);
         }
 
         public string ProjectName { get { return Text("ProjectName"); } set { SetText("ProjectName", value); } }
@@ -264,7 +264,7 @@ namespace Autodesk.ProcessPower.ProjectManager
         public bool Save()
         {
             Save(m_xmlFile);
-            m_xmlWriteTime = File.GetLastWriteTimeUtc(m_xmlFile);
+            m_xmlContent = File.ReadAllBytes(m_xmlFile);
             if (m_dataLinkManager != null && DataCacheFile != null)
                 m_dataLinkManager.GetPnPDatabase().Save(DataCacheFile);
             return true;
