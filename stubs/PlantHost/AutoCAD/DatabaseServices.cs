@@ -259,6 +259,23 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return obj.ObjectId;
         }
 
+        /// <summary>The dictionary at the path under the named objects dictionary; null when missing and not created.</summary>
+        internal DBDictionary NamedDictionary(bool create, params string[] path)
+        {
+            DBDictionary dict = (DBDictionary)GetObject(NamedObjectsDictionaryId);
+            foreach (string key in path)
+            {
+                if (!dict.Contains(key))
+                {
+                    if (!create)
+                        return null;
+                    dict.SetAt(key, new DBDictionary());
+                }
+                dict = (DBDictionary)GetObject(dict.GetAt(key));
+            }
+            return dict;
+        }
+
         internal DBObject GetObject(ObjectId id)
         {
             DBObject obj;

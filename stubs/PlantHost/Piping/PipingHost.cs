@@ -93,24 +93,16 @@ namespace Autodesk.ProcessPower.PnPCommonDbx
 {
     internal static class PnPDictionary
     {
-        internal static DBDictionary Open(Transaction ta, Database db, string name)
-        {
-            DBDictionary nod = (DBDictionary)ta.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForWrite);
-            if (!nod.Contains(name))
-                nod.SetAt(name, new DBDictionary());
-            return (DBDictionary)ta.GetObject(nod.GetAt(name), OpenMode.ForWrite);
-        }
-
         internal static void Set(Transaction ta, Database db, string name, string key, object value)
         {
-            DBDictionary dict = Open(ta, db, name);
+            DBDictionary dict = db.NamedDictionary(true, name);
             int code = (int)(value is string ? DxfCode.Text : value is double ? DxfCode.Real : value is bool ? DxfCode.Int16 : DxfCode.Int32);
             dict.SetAt(key, new Xrecord { Data = new ResultBuffer(new TypedValue(code, value)) });
         }
 
         internal static object Get(Transaction ta, Database db, string name, string key)
         {
-            DBDictionary dict = Open(ta, db, name);
+            DBDictionary dict = db.NamedDictionary(true, name);
             return dict.Contains(key) ? ((Xrecord)ta.GetObject(dict.GetAt(key), OpenMode.ForRead)).Data.AsArray()[0].Value : null;
         }
     }

@@ -166,7 +166,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             Database db = SymbolAndStyleDwg;
             if (db == null)
                 return;
-            DBDictionary blocks = Dictionary(db, null, BlocksDictionary, true);
+            DBDictionary blocks = db.NamedDictionary(true, BlocksDictionary);
             foreach (ObjectConflict conflict in diffs.BlockConflicts.Values.OfType<ObjectConflict>().Where(c => c.Selected && !c.Fixed))
             {
                 using (diffs.NewLogger(conflict, 3))
@@ -272,25 +272,9 @@ namespace Autodesk.ProcessPower.ProjectManager
             }
         }
 
-        private static DBDictionary Dictionary(Database db, string parent, string name, bool create)
-        {
-            DBDictionary dict = (DBDictionary)db.GetObject(db.NamedObjectsDictionaryId);
-            foreach (string key in new[] { parent, name }.Where(k => k != null))
-            {
-                if (!dict.Contains(key))
-                {
-                    if (!create)
-                        return null;
-                    dict.SetAt(key, new DBDictionary());
-                }
-                dict = (DBDictionary)db.GetObject(dict.GetAt(key));
-            }
-            return dict;
-        }
-
         private Dictionary<string, ObjectId> Entries(Database db, string name)
         {
-            DBDictionary dict = db == null ? null : Dictionary(db, name == BlocksDictionary ? null : StylesDictionary, name, false);
+            DBDictionary dict = db == null ? null : name == BlocksDictionary ? db.NamedDictionary(false, name) : db.NamedDictionary(false, StylesDictionary, name);
             return dict == null ? new Dictionary<string, ObjectId>() : dict.Entries.ToDictionary(e => e.Key, e => e.Value);
         }
 
@@ -301,13 +285,13 @@ namespace Autodesk.ProcessPower.ProjectManager
 
         protected ObjectId GetStyle(Database db, string styleName, string dictionaryName)
         {
-            DBDictionary dict = Dictionary(db, StylesDictionary, dictionaryName, false);
+            DBDictionary dict = db.NamedDictionary(false, StylesDictionary, dictionaryName);
             return dict != null && dict.Contains(styleName) ? dict.GetAt(styleName) : ObjectId.Null;
         }
 
         protected bool DeleteStyle(Database db, string styleName, string dictionaryName)
         {
-            DBDictionary dict = Dictionary(db, StylesDictionary, dictionaryName, false);
+            DBDictionary dict = db.NamedDictionary(false, StylesDictionary, dictionaryName);
             if (dict == null || !dict.Contains(styleName))
                 return false;
             dict.Remove(styleName);
