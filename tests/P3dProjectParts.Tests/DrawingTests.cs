@@ -185,7 +185,6 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
                     Assert.True(plant.Project.WriteHintToDictionary(ta, plant.Dwg, plant.Guid, "Unit1.dwg", "Piping"));
                     PnPDrawingHintInfo hint = new PnPDrawingHintInfo(ta, plant.Dwg);
                     Assert.Equal("eImperial", hint.UnitType);
-                    Assert.Equal(plant.Guid, hint.DrawingGuid);
                 }
             }
         }

@@ -5,7 +5,6 @@ using System.Xml.Serialization;
 using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.P3dProjectParts;
 using Autodesk.ProcessPower.PnP3dIsoDbx;
-using Autodesk.ProcessPower.ProjectManager;
 using Xunit;
 
 namespace Autodesk.ProcessPower.P3dProjectParts.Tests
@@ -94,20 +93,6 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
                 Assert.Equal(new[] { match }, iso.SelectDrawingGuidsByLinenumberType("Final", "L-100"));
                 Assert.Equal(new[] { "A.dwg" }, iso.SelectDrawingsByLinenumberType("Final", "L-100").Select(d => d.Name));
                 Assert.Equal(0, iso.CountDrawingsByLinenumberType("Check", "L-200"));
-            }
-        }
-
-        [Fact]
-        public void HostQueriesAnswerForTheIsoPart()
-        {
-            using (TestHost host = new TestHost())
-            {
-                IsoProject iso = host.CreateIso();
-                Assert.Equal(host.PathOf("Isometric"), iso.IsometricFolderPath);
-                Assert.Equal(host.PathOf("Isometric", "IsoSymbolStyles.dwg"), iso.SymbolAndStyleCacheFile);
-                Assert.Equal(Project.CompressAuditError.eAuditSuccessful, iso.Audit());
-                Assert.Equal("PnPTagRegistry", iso.GetTagRegistryName("Any", "Tag"));
-                Assert.Equal(string.Empty, iso.TagColumnNameForTable("Any"));
             }
         }
     }

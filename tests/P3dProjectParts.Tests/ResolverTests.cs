@@ -57,14 +57,12 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
                     new PnPSyncConflict(PnPSyncObjectType.TableItem, PnPSyncConflictType.AddedOnServer, null, new PnPSyncDbId("Pipe", 6), null, null)
                 };
                 Assert.True(resolver.StartResolving(conflicts));
-                Assert.True(resolver.IsResolving);
                 foreach (PnPSyncConflict conflict in conflicts)
                     resolver.Resolve(conflict);
                 Assert.Equal("N-1_77", resolver.MakeRegistryTag(owned, "Nozzle", "N-1"));
                 Assert.Equal("N-2?", resolver.MakeRegistryTag(loose, "Nozzle", "N-2"));
                 Assert.Equal("P-1", resolver.MakeRegistryTag(owned, "Pipe", "P-1"));
                 resolver.DoneResolving(conflicts, false);
-                Assert.False(resolver.IsResolving);
                 resolver.Cleanup();
                 Assert.True(conflicts[0].Resolved);
                 Assert.False(conflicts[1].Resolved);

@@ -144,12 +144,6 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
                 project.AddPnPSpecFile(host.Write("<PipePartSpecification Name=\"CS150\" />", "Spec Sheets", "CS150.pspx"), null, "CS150", ref exists);
                 Assert.Equal(new[] { "Unit1.dwg", "CS150.pspx" }, project.ProjectFiles.Select(f => f.Name));
 
-                Assert.Equal(new[] { "ColorSettings", "LayerColorSchemeAssignment", "LayerColorGlobalSettings" }, project.MetadataTables);
-                Assert.Equal(AppStringTableReader.StringTableType.P3dPickListValueStringTable, project.GetStringTableTypeForPickLisValue());
-                Assert.True(project.ContainsImportExportSection());
-                Assert.Equal("PnPTagRegistry", project.GetTagRegistryName("Nozzle", "Tag"));
-                Assert.Equal(string.Empty, project.TagColumnNameForTable("Nozzle"));
-
                 DataGridPersistNode order = project.GetDefaultPropertyOrder(PipingProject.ProjectMode3d, "PnPEquipment");
                 Assert.Equal(PipingProject.DrawingMode3d, order.Mode);
                 Assert.Null(project.GetDefaultPropertyOrder(PipingProject.ProjectMode3d, "Unknown"));

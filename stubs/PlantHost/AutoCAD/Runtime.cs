@@ -17,11 +17,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
 {
     public class Editor
     {
-        private readonly List<string> m_messages = new List<string>();
-
-        public IList<string> Messages { get { return m_messages; } }
-
-        public void WriteMessage(string message) { m_messages.Add(message); }
+        public void WriteMessage(string message) { Console.Write(message); }
     }
 
     public class Document

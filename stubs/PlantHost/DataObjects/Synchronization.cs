@@ -109,23 +109,15 @@ namespace Autodesk.ProcessPower.SyncExtension
     {
         public PnPSyncDirectFilteredConflictResolver(PnPSyncDirection dir, PnPSyncConflictResolution res)
         {
-            Direction = dir;
-            Resolution = res;
         }
-
-        public PnPSyncDirection Direction { get; private set; }
-        public PnPSyncConflictResolution Resolution { get; private set; }
-        public bool IsResolving { get; private set; }
 
         public virtual bool StartResolving(PnPSyncConflicts conflicts)
         {
-            IsResolving = true;
             return true;
         }
 
         public virtual void DoneResolving(PnPSyncConflicts conflicts, bool bCanceled)
         {
-            IsResolving = false;
         }
 
         public virtual void Cleanup()

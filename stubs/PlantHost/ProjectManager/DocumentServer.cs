@@ -11,7 +11,7 @@ using Autodesk.ProcessPower.DataObjects.Synchronization;
 namespace Autodesk.ProcessPower.ProjectManager
 {
     [Flags]
-    public enum CollectChangedSettingFilesSetting { None = 0, SettingFile = 1, SupportFile = 2 }
+    public enum CollectChangedSettingFilesSetting { SettingFile = 1, SupportFile = 2 }
 
     /// <summary>The files found added, changed or deleted against the server, by path relative to the project folder.</summary>
     public class ChangedFiles
