@@ -149,6 +149,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
                 project.Merge(other, diffs, true);
                 Assert.Equal(new[] { "Odd" }, diffs.AnnoStyleConflicts.Values.Where(c => !c.Fixed).Select(c => c.Name));
                 Assert.Contains("    Specs", diffs.Log);
+                Assert.Contains("      eAdded New", diffs.Log);
 
                 project = mine.Reopen(project);
                 Assert.Equal(new[] { "P", "new", "s", "o", null }, new[] { "PipeLabel", "Tag", "Same", "Odd", "Gone" }.Select(n => StyleText(project, n)));

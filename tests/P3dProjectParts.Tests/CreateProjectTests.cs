@@ -17,6 +17,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
                     Assert.True(File.Exists(host.PathOf(file)), file);
                 Assert.Equal(host.PathOf("DefaultConnectorsConfig.xml"), created.DefaultConnectorsConfigFile);
                 Assert.True(host.Plant.DataLinksManagers.Contains(host.PathOf("Piping.dcf")));
+                Assert.True(Directory.Exists(host.PathOf("Equipment Templates")));
+                created.CreateSpecItemsFromSpecFolder();
 
                 PipingProject opened = host.Reopen(created);
                 Assert.Equal("Plant", opened.ProjectName);

@@ -153,6 +153,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
                 Assert.Equal(plant.EmptyLineGroup.ToString(), Assert.Single(events).CustomObjectValue);
                 Assert.Equal(PnPAuditState.Delete, events[0].State);
                 Assert.Equal(new[] { plant.LineGroup }, plant.Db.Tables["P3dLineGroup"].Select().Select(r => r.RowId));
+                PnPDatabase saved = host.Reopen(plant.Project).DataLinksManager.GetPnPDatabase();
+                Assert.Equal(new object[] { plant.LineGroup }, saved.Tables["P3dDrawingLineGroupRelationship"].Select().Select(r => r["LineGroup"]));
             }
         }
 

@@ -208,7 +208,7 @@ namespace Autodesk.ProcessPower.PnP3dDataLinks
             set { m_dlm.NDUnits = value; }
         }
 
-        /// <summary>Removes the line groups that no part belongs to; answers their row ids.</summary>
+        /// <summary>Removes the line groups that no part belongs to, with their links to drawings; answers their row ids.</summary>
         public System.Collections.Specialized.StringCollection RemoveUnusedLineGroups()
         {
             System.Collections.Specialized.StringCollection removed = new System.Collections.Specialized.StringCollection();
@@ -220,6 +220,8 @@ namespace Autodesk.ProcessPower.PnP3dDataLinks
                 if (m_dlm.GetRelatedRowIds("P3dLineGroupPartRelationship", "LineGroup", row.RowId, "Part").Count == 0)
                 {
                     removed.Add(row.RowId.ToString());
+                    foreach (PnPRow link in db.Tables["P3dDrawingLineGroupRelationship"].Select("LineGroup = " + row.RowId))
+                        link.Delete();
                     row.Delete();
                 }
             }

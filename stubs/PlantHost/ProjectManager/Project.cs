@@ -250,7 +250,8 @@ namespace Autodesk.ProcessPower.ProjectManager
         public bool Isloaded() { return m_loaded; }
 
         /// <summary>Gives a new project a database copied from its template's (the part's own metadata tables
-        /// without rows: the part copies those itself) and the template's symbol and style drawing.</summary>
+        /// without rows: the part copies those itself), the template's symbol and style drawing and the folders
+        /// that its project XML names.</summary>
         protected static void CreateCommonProject(string projectFolder, Project newPrj, PnPDatabaseLink dbLink, Project templatePrj)
         {
             PnPDatabase db = PnPDatabase.CopyOf(templatePrj.DataLinksManager.GetPnPDatabase(), newPrj.MetadataTables);
@@ -258,6 +259,8 @@ namespace Autodesk.ProcessPower.ProjectManager
             string newPss = newPrj.SymbolAndStyleCacheFile;
             if (pss != null && newPss != null && File.Exists(pss) && Path.GetFullPath(pss) != Path.GetFullPath(newPss))
                 File.Copy(pss, newPss, true);
+            foreach (XmlElement dir in newPrj.DocumentElement.SelectNodes("ProjectDirectories/*[@relativeDirectoryName != '']"))
+                Directory.CreateDirectory(newPrj.getProjectDirectory("ProjectDirectories/" + dir.Name));
             newPrj.InitializeWithDataLinksManager(new DataLinksManager(db));
         }
 

@@ -106,15 +106,16 @@ namespace Autodesk.ProcessPower.ProjectManager
             m_log.Add(new string(' ', 2 * level) + message);
         }
 
+        /// <summary>Logs the conflict (its type and name), without an outcome.</summary>
         public void WriteToLog(Conflict conflict, int level)
         {
-            WriteToLog(string.Format("{0} {1}: {2}", conflict.Type, conflict.Name, conflict.Fixed ? "merged" : "not merged"), level);
+            WriteToLog(string.Format("{0} {1}", conflict.Type, conflict.Name), level);
         }
 
         /// <summary>Logs the conflict, with its outcome, when the returned scope ends.</summary>
         public IDisposable NewLogger(Conflict conflict, int level)
         {
-            return new LogScope(() => WriteToLog(conflict, level));
+            return new LogScope(() => WriteToLog(string.Format("{0} {1}: {2}", conflict.Type, conflict.Name, conflict.Fixed ? "merged" : "not merged"), level));
         }
 
         private class LogScope : IDisposable
