@@ -53,13 +53,6 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
             config.ToXmlFile(project.DefaultConnectorsConfigFile);
         }
 
-        private static void Spec(TestHost host, PipingProject project, string name, string data)
-        {
-            host.Write(data, "Spec Sheets", name + ".pspc");
-            bool exists = false;
-            project.AddPnPSpecFile(host.Write("<PipePartSpecification Name=\"" + name + "\" />", "Spec Sheets", name + ".pspx"), null, name, ref exists);
-        }
-
         private static string[] Summary(IEnumerable<Conflict> conflicts)
         {
             return conflicts.Select(c => c.Name + ":" + c.Type).OrderBy(s => s).ToArray();
@@ -118,10 +111,10 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
             theirs.Write("<PipeBendConfiguration Bends=\"5D\" />", "PipeBendConfig.xml");
             theirs.Write("template", "Piping.dwt");
 
-            Spec(theirs, theirProject, "SS300", "ss");
-            Spec(theirs, theirProject, "CS150", "cs new");
-            Spec(mine, mineProject, "CS150", "cs old");
-            Spec(mine, mineProject, "XX", "xx");
+            theirs.AddSpec(theirProject, "SS300", "ss");
+            theirs.AddSpec(theirProject, "CS150", "cs new");
+            mine.AddSpec(mineProject, "CS150", "cs old");
+            mine.AddSpec(mineProject, "XX", "xx");
         }
 
         [Fact]

@@ -14,7 +14,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
     {
         private static readonly string[] PipingFiles =
         {
-            "Piping.xml", "Piping.dcf", "DefaultConnectorsConfig.xml", "PipeBendConfig.xml", "PIDTo3dClassMapping.xml",
+            "Piping.xml", "Piping.dcf", "DefaultConnectorsConfig.xml", "PipeBendConfig.xml", "projSymbolStyle.dwg", "PIDTo3dClassMapping.xml",
             "PIDToSpecClassMapping.xml", "ProjectSetupSpecUpdateSettings.xml", Path.Combine("Equipment Templates", "Pump.peqs")
         };
 
@@ -29,8 +29,10 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
         private static PipingProject PipingOnServer(TestHost host, DocumentServer srv)
         {
             PipingProject project = host.CreatePiping();
-            foreach (string file in PipingFiles.Skip(4))
+            foreach (string file in PipingFiles.Skip(5))
                 host.Write(file + " content", file);
+            host.AddSpec(project, "CS150", "data");
+            project.Save();
             project.EnableDocumentManagement(srv, srv.GetDocFolder(string.Empty));
             return project;
         }
@@ -56,7 +58,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
                 DocumentServer srv = Vault(host);
                 PipingProject project = PipingOnServer(host, srv);
                 Assert.All(PipingFiles, f => Assert.NotNull(srv.GetDocFile(f)));
-                Assert.Equal(PipingFiles.Concat(new[] { "Piping.dwt" }).Select(f => host.PathOf(f)).OrderBy(f => f), project.CollectProjectFilesForDocUpload().OrderBy(f => f));
+                string[] spec = { Path.Combine("Spec Sheets", "CS150.pspx"), Path.Combine("Spec Sheets", "CS150.pspc") };
+                Assert.Equal(PipingFiles.Concat(new[] { "Piping.dwt", spec[0] }).Select(f => host.PathOf(f)).OrderBy(f => f), project.CollectProjectFilesForDocUpload().OrderBy(f => f));
 
                 other.Plant.DocumentService = srv;
                 Fetch(srv, other, "Piping.xml");
@@ -65,7 +68,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
                 copy.OwnerPlantProject = other.Plant;
                 Assert.True(copy.Open(other.PathOf("Piping.xml")));
                 copy.DownloadFromDocumentServer(srv, true);
-                AssertSameFiles(host, other, PipingFiles);
+                AssertSameFiles(host, other, PipingFiles.Concat(spec));
             }
         }
 

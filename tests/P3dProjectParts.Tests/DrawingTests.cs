@@ -38,9 +38,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
                 AddRow("P3dLineGroupPartRelationship", "LineGroup", LineGroup, "Part", Pipe);
                 foreach (PnPRow row in Db.Tables["Pipe"].Select())
                     Project.DataLinksManager.LinkRow(row.RowId, DwgId);
-                bool exists = false;
-                host.Write("data", "Spec Sheets", "CS150.pspc");
-                Project.AddPnPSpecFile(host.Write("<PipePartSpecification Name=\"CS150\" />", "Spec Sheets", "CS150.pspx"), null, "CS150", ref exists);
+                host.AddSpec(Project, "CS150", "data");
             }
 
             public PipingProject Project;

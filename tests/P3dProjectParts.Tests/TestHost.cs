@@ -41,6 +41,14 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
             return file;
         }
 
+        /// <summary>Adds the spec sheet, with its data file, to the piping project.</summary>
+        public void AddSpec(PipingProject project, string name, string data)
+        {
+            Write(data, "Spec Sheets", name + ".pspc");
+            bool exists = false;
+            project.AddPnPSpecFile(Write("<PipePartSpecification Name=\"" + name + "\" />", "Spec Sheets", name + ".pspx"), null, name, ref exists);
+        }
+
         private T Create<T>(PnPProjectPartFactory factory, string part, string xml, Action<T> prepareTemplate) where T : Project
         {
             T template = (T)factory.CreateInstance();

@@ -94,9 +94,13 @@ namespace Autodesk.ProcessPower.ProjectManager
         /// <summary>Host side: signs in to the server.</summary>
         public void SignIn() { SignedIn = true; }
 
-        private static string Normalize(string relativePath)
+        /// <summary>The path relative to the server's root; null when it leads outside the server's folder.</summary>
+        private string Normalize(string relativePath)
         {
             string rel = (relativePath ?? string.Empty).Replace('\\', Path.DirectorySeparatorChar).Trim(Path.DirectorySeparatorChar);
+            string inside = Path.GetRelativePath(StorageFolder, Path.GetFullPath(Path.Combine(StorageFolder, rel)));
+            if (inside == ".." || inside.StartsWith(".." + Path.DirectorySeparatorChar) || Path.IsPathRooted(inside))
+                return null;
             return rel == "." ? string.Empty : rel;
         }
 
@@ -106,12 +110,12 @@ namespace Autodesk.ProcessPower.ProjectManager
 
         public DocFolder GetDocFolder(string relativePath)
         {
-            return Directory.Exists(Place("files", relativePath)) ? new DocFolder(Normalize(relativePath)) : null;
+            return Normalize(relativePath) != null && Directory.Exists(Place("files", relativePath)) ? new DocFolder(Normalize(relativePath)) : null;
         }
 
         public DocFile GetDocFile(string relativePath)
         {
-            if (!File.Exists(Place("files", relativePath)))
+            if (Normalize(relativePath) == null || !File.Exists(Place("files", relativePath)))
                 return null;
             string checkout = Place("checkouts", relativePath);
             return new DocFile(Normalize(relativePath), File.Exists(checkout) ? File.ReadAllText(checkout) : null);

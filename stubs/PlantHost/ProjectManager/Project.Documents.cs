@@ -1,12 +1,14 @@
 // Stand-in for the plant-design CAD host's API: what the base project does with the document server. The base
-// part puts its project XML file, its data cache, its drawing template (when it refers to one) and its project
-// items on the server, brings the items back, and reports its settings files that differ from the server's.
+// part puts its project XML file, its data cache, its symbol and style drawing, its drawing template (when it
+// refers to one) and its project items (a spec sheet with its data file) on the server, brings them back, and
+// reports its settings files that differ from the server's.
 // Server paths are relative to the plant project folder, which the parts' folders are.
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using Autodesk.ProcessPower.DataObjects.Synchronization;
+using Autodesk.ProcessPower.PartsRepository.Specification;
 using Autodesk.ProcessPower.PlantProjectSettingManager;
 
 namespace Autodesk.ProcessPower.ProjectManager
@@ -30,9 +32,18 @@ namespace Autodesk.ProcessPower.ProjectManager
         private List<string> BaseFiles()
         {
             List<string> files = new List<string> { ProjectXmlFile, DataCacheFile };
+            if (SymbolAndStyleCacheFile != null)
+                files.Add(SymbolAndStyleCacheFile);
             if (ContainsReferenceTo(DwtTemplateSection) && getProjectFile(DwtTemplateSection) != null)
                 files.Add(getProjectFile(DwtTemplateSection));
             return files;
+        }
+
+        /// <summary>The item's file and, for a spec sheet, its data file beside it.</summary>
+        private static IEnumerable<string> ItemFiles(PnPProjectFile item)
+        {
+            string file = item.ResolvedFilePath;
+            return item is PnPProjectSpecItem ? new[] { file, Path.ChangeExtension(file, PipePartSpecification.DataFileExtension) } : new[] { file };
         }
 
         protected static void CreateLocalFolder(string parentDir, string folderName)
@@ -74,14 +85,15 @@ namespace Autodesk.ProcessPower.ProjectManager
         {
             foreach (string file in BaseFiles())
                 UploadFile(srv, prjfolder, file);
-            foreach (PnPProjectFile item in ProjectItems)
-                UploadFile(srv, prjfolder, item.ResolvedFilePath);
+            foreach (string file in ProjectItems.OfType<PnPProjectFile>().SelectMany(ItemFiles))
+                UploadFile(srv, prjfolder, file);
         }
 
         public virtual void DownloadFromDocumentServer(DocumentServer srv, bool bDownloadProjectItems)
         {
             if (ContainsReferenceTo(DwtTemplateSection))
                 DownloadFile(srv, getProjectFile(DwtTemplateSection));
+            DownloadFile(srv, SymbolAndStyleCacheFile);
             DownloadProjectItems(srv, ProjectItems, RootFolder, bDownloadProjectItems);
         }
 
@@ -94,8 +106,8 @@ namespace Autodesk.ProcessPower.ProjectManager
         {
             if (!bDownloadFiles)
                 return;
-            foreach (PnPProjectFile item in items.OfType<PnPProjectFile>())
-                DownloadFile(srv, Path.Combine(projDir, ServerPath(item.ResolvedFilePath)));
+            foreach (string file in items.OfType<PnPProjectFile>().SelectMany(ItemFiles))
+                DownloadFile(srv, Path.Combine(projDir, ServerPath(file)));
         }
 
         public virtual List<string> CollectProjectFilesForDocUpload()
@@ -116,11 +128,11 @@ namespace Autodesk.ProcessPower.ProjectManager
         public virtual void SubmitProjectItems(DocumentServer srv, string notes, SyncHandler syncHandler, out PnPSyncConflicts conflicts)
         {
             conflicts = new PnPSyncConflicts();
-            foreach (PnPProjectFile item in ProjectItems)
+            foreach (string file in ProjectItems.OfType<PnPProjectFile>().SelectMany(ItemFiles))
             {
-                DocFile docFile = srv.GetDocFile(ServerPath(item.ResolvedFilePath));
-                if (File.Exists(item.ResolvedFilePath) && (docFile == null || !srv.IsLocalFileTheSame(docFile, item.ResolvedFilePath)))
-                    UploadFile(srv, srv.GetDocFolder(ServerPath(ProjectDirectory)), item.ResolvedFilePath);
+                DocFile docFile = srv.GetDocFile(ServerPath(file));
+                if (File.Exists(file) && (docFile == null || !srv.IsLocalFileTheSame(docFile, file)))
+                    UploadFile(srv, srv.GetDocFolder(ServerPath(ProjectDirectory)), file);
             }
         }
 
