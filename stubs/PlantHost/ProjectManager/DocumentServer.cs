@@ -110,15 +110,17 @@ namespace Autodesk.ProcessPower.ProjectManager
 
         public DocFolder GetDocFolder(string relativePath)
         {
-            return Normalize(relativePath) != null && Directory.Exists(Place("files", relativePath)) ? new DocFolder(Normalize(relativePath)) : null;
+            string rel = Normalize(relativePath);
+            return rel != null && Directory.Exists(Place("files", rel)) ? new DocFolder(rel) : null;
         }
 
         public DocFile GetDocFile(string relativePath)
         {
-            if (Normalize(relativePath) == null || !File.Exists(Place("files", relativePath)))
+            string rel = Normalize(relativePath);
+            if (rel == null || !File.Exists(Place("files", rel)))
                 return null;
-            string checkout = Place("checkouts", relativePath);
-            return new DocFile(Normalize(relativePath), File.Exists(checkout) ? File.ReadAllText(checkout) : null);
+            string checkout = Place("checkouts", rel);
+            return new DocFile(rel, File.Exists(checkout) ? File.ReadAllText(checkout) : null);
         }
 
         public DocFile GetDocFile(PnPProjectFile item) { return GetDocFile(ServerPathOf(item)); }

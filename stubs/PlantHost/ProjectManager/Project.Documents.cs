@@ -39,11 +39,15 @@ namespace Autodesk.ProcessPower.ProjectManager
             return files;
         }
 
-        /// <summary>The item's file and, for a spec sheet, its data file beside it.</summary>
-        private static IEnumerable<string> ItemFiles(PnPProjectFile item)
+        /// <summary>The files of the items: each file and, for a spec sheet, its data file beside it.</summary>
+        private static IEnumerable<string> ItemFiles(IEnumerable<PnPProjectItem> items)
         {
-            string file = item.ResolvedFilePath;
-            return item is PnPProjectSpecItem ? new[] { file, Path.ChangeExtension(file, PipePartSpecification.DataFileExtension) } : new[] { file };
+            foreach (PnPProjectFile item in items.OfType<PnPProjectFile>())
+            {
+                yield return item.ResolvedFilePath;
+                if (item is PnPProjectSpecItem)
+                    yield return Path.ChangeExtension(item.ResolvedFilePath, PipePartSpecification.DataFileExtension);
+            }
         }
 
         protected static void CreateLocalFolder(string parentDir, string folderName)
@@ -85,7 +89,7 @@ namespace Autodesk.ProcessPower.ProjectManager
         {
             foreach (string file in BaseFiles())
                 UploadFile(srv, prjfolder, file);
-            foreach (string file in ProjectItems.OfType<PnPProjectFile>().SelectMany(ItemFiles))
+            foreach (string file in ItemFiles(ProjectItems))
                 UploadFile(srv, prjfolder, file);
         }
 
@@ -106,7 +110,7 @@ namespace Autodesk.ProcessPower.ProjectManager
         {
             if (!bDownloadFiles)
                 return;
-            foreach (string file in items.OfType<PnPProjectFile>().SelectMany(ItemFiles))
+            foreach (string file in ItemFiles(items))
                 DownloadFile(srv, Path.Combine(projDir, ServerPath(file)));
         }
 
@@ -128,7 +132,7 @@ namespace Autodesk.ProcessPower.ProjectManager
         public virtual void SubmitProjectItems(DocumentServer srv, string notes, SyncHandler syncHandler, out PnPSyncConflicts conflicts)
         {
             conflicts = new PnPSyncConflicts();
-            foreach (string file in ProjectItems.OfType<PnPProjectFile>().SelectMany(ItemFiles))
+            foreach (string file in ItemFiles(ProjectItems))
             {
                 DocFile docFile = srv.GetDocFile(ServerPath(file));
                 if (File.Exists(file) && (docFile == null || !srv.IsLocalFileTheSame(docFile, file)))
