@@ -187,12 +187,20 @@ namespace Autodesk.ProcessPower.ProjectManager
             return File.Exists(localPath) && File.ReadAllBytes(localPath).SequenceEqual(File.ReadAllBytes(Place("files", file.RelativePath)));
         }
 
+        /// <summary>The folder at the relative path under the parent, creating the folders that are missing.</summary>
+        internal DocFolder CreateFolderPath(DocFolder parent, string relativePath)
+        {
+            foreach (string segment in relativePath.Split(new[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                if (segment != ".")
+                    parent = FindFolders(parent, segment, true).FirstOrDefault() ?? CreateFolder(parent, segment);
+            }
+            return parent;
+        }
+
         private DocFolder FolderOf(string relativeFile)
         {
-            DocFolder folder = new DocFolder(string.Empty);
-            foreach (string segment in Normalize(Path.GetDirectoryName(relativeFile)).Split(new[] { Path.DirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries))
-                folder = FindFolders(folder, segment, true).FirstOrDefault() ?? CreateFolder(folder, segment);
-            return folder;
+            return CreateFolderPath(new DocFolder(string.Empty), Normalize(Path.GetDirectoryName(relativeFile)));
         }
 
         public void AddProjectFileToFolder(PnPProjectFile file, string comment, DocFolder folder, bool keepCheckedOut, object options, out PnPSyncConflicts conflicts)

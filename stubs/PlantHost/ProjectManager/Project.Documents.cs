@@ -57,24 +57,14 @@ namespace Autodesk.ProcessPower.ProjectManager
 
         protected DocFolder CreateFolderCheck(DocumentServer srv, DocFolder parent, string name)
         {
-            return srv.FindFolders(parent, name, true).FirstOrDefault() ?? srv.CreateFolder(parent, name);
-        }
-
-        private DocFolder CreateFolderPath(DocumentServer srv, DocFolder parent, string relativePath)
-        {
-            foreach (string segment in (relativePath ?? string.Empty).Split(new[] { Path.DirectorySeparatorChar }, System.StringSplitOptions.RemoveEmptyEntries))
-            {
-                if (segment != ".")
-                    parent = CreateFolderCheck(srv, parent, segment);
-            }
-            return parent;
+            return srv.CreateFolderPath(parent, name);
         }
 
         private void UploadFile(DocumentServer srv, DocFolder folder, string file)
         {
             if (file == null || !File.Exists(file))
                 return;
-            DocFolder target = CreateFolderPath(srv, folder, Path.GetDirectoryName(Path.GetRelativePath(ProjectDirectory, file)));
+            DocFolder target = srv.CreateFolderPath(folder, Path.GetDirectoryName(Path.GetRelativePath(ProjectDirectory, file)));
             srv.AddFile(target, Path.GetFileName(file), file, string.Empty);
         }
 
@@ -152,7 +142,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             string dir = getProjectDirectory(xpath);
             if (dir == null)
                 return;
-            DocFolder target = CreateFolderPath(srv, folder, Path.GetRelativePath(ProjectDirectory, dir));
+            DocFolder target = srv.CreateFolderPath(folder, Path.GetRelativePath(ProjectDirectory, dir));
             if (Directory.Exists(dir))
             {
                 foreach (string file in Directory.GetFiles(dir, pattern))
