@@ -99,6 +99,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts.Tests
                 project = host.Reopen(project);
                 Assert.Equal(new[] { "CS300" }, project.GetSpecNames().Cast<string>());
                 Assert.Equal(renamed, project.GetSpecFileName("CS300"));
+                Assert.Equal(Path.Combine("Spec Sheets", "CS300.pspx"), project.GetSpecItem(item.Id).RelativeFileName);
                 Assert.True(File.Exists(host.PathOf("Spec Sheets", "CS300.pspc")));
                 Assert.False(File.Exists(host.PathOf("Spec Sheets", "CS150.pspx")));
                 Assert.Equal("CS300", (string)XElement.Load(renamed).Attribute("Name"));

@@ -316,6 +316,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 			} 
 			catch (System.Exception)
 			{
+				res = false;
 			}
 
 			return res;
@@ -775,7 +776,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 			} 
 			catch
 			{
-				
+				return false;
 			}
 			finally 
 			{
@@ -1328,6 +1329,9 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 			{	
 				if(SetValues(table, null, null, col1, auto) != 0)
 				{
+					// notify 
+					if(m_enent != null)
+						m_enent.Invoke(null, LayerandColorSettingsEventOption.eGlobalSettingsChanged);
 					res = true;
 				}
 			}
@@ -1340,6 +1344,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 				// notify 
 				if(m_enent != null)
 					m_enent.Invoke(null, LayerandColorSettingsEventOption.eGlobalSettingsChanged);
+				res = true;
 			}
 			return res;
 		}
@@ -2068,7 +2073,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 			if(CheckSchemeExists(scheme) == false)
 				return false;
 			string colorby = string.Empty;
-			GetColorByProp(GetAllSchemes()[0], ref colorby);
+			GetColorByProp(scheme, ref colorby);
 
 			PnPPicklist picklist = GetPickListValue(colorby);
 
@@ -2583,7 +2588,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 				return false;
 			}
 
-			string projectDir = Path.GetDirectoryName(this.ProjectDirectory);
+			string projectDir = Path.GetDirectoryName(this.ProjectXmlFile);
 
 			item.Name = Path.GetFileName (newspec);
 			item.AbsoluteFileName = newspec;
@@ -2850,7 +2855,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 			PlantProject ownerProj = this.OwnerPlantProject;
 			if (ownerProj == null)
 				return;
-			if (string.Compare(ownerProj.DocumentService.Name, "Default", StringComparison.OrdinalIgnoreCase) == 0)
+			if (ownerProj.DocumentService == null || string.Compare(ownerProj.DocumentService.Name, "Default", StringComparison.OrdinalIgnoreCase) == 0)
 				return;
 			DocumentServer svr = ownerProj.DocumentService;
 			if (svr != null && svr.SignedIn == true) 

@@ -132,14 +132,9 @@ namespace Autodesk.ProcessPower.ProjectManager
         public string ProjectName { get { return Text("ProjectName"); } set { SetText("ProjectName", value); } }
         public string ProjectDescription { get { return Text("ProjectDescription"); } set { SetText("ProjectDescription", value); } }
 
-        /// <summary>The project's folder, ending with a directory separator.</summary>
         public string ProjectDirectory
         {
-            get
-            {
-                string dir = getProjectDirectory("ProjectDirectories/ProjectDirectory") ?? XmlDirectory;
-                return dir.EndsWith(Path.DirectorySeparatorChar.ToString()) ? dir : dir + Path.DirectorySeparatorChar;
-            }
+            get { return getProjectDirectory("ProjectDirectories/ProjectDirectory") ?? XmlDirectory; }
             set { setProjectDirectory("ProjectDirectory", value); }
         }
 
