@@ -38,9 +38,10 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 
         foreach (KeyValuePair<int, string> entry in m_nozzleTags)
         {
+          PnPRow editRow = null;
           try
           {
-            PnPRow editRow = db.GetRow(entry.Key);
+            editRow = db.GetRow(entry.Key);
             if (editRow != null)
             {
               editRow.BeginEdit();
@@ -50,6 +51,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts
           }
           catch (Exception)
           {
+            if (editRow != null)
+              editRow.CancelEdit();
           }
         }
       }

@@ -352,6 +352,7 @@ namespace Autodesk.ProcessPower.DataObjects
 
         public void BeginEdit() { Row.BeginEdit(); }
         public void EndEdit() { Row.EndEdit(); }
+        public void CancelEdit() { Row.CancelEdit(); }
         public void Delete() { Row.Delete(); }
 
         public void SetModified()
