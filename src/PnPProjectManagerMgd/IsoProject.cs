@@ -229,13 +229,13 @@ namespace Autodesk.ProcessPower.P3dProjectParts
                 //
                 foreach (PnPRow row in rows)
                 {
-                    if (builder.Length > 0)
-                        builder.Append(",");
-
                     string drawingGuid = row["PnPDrawingGuid"] as string;
 
                     if (drawingGuid != null)
                     {
+                        if (builder.Length > 0)
+                            builder.Append(",");
+
                         builder.Append(string.Format("{0}", PnPDatabase.ToSQLLiteral(drawingGuid)));
                     }
                 }
@@ -665,7 +665,14 @@ namespace Autodesk.ProcessPower.P3dProjectParts
                         string absPath = Path.Combine(rootDir, relPath);
                         if (File.Exists(absPath))
                         {
-                            srv.AddFile(folder, Path.GetFileName(relPath), absPath, string.Empty);
+                            try
+                            {
+                                srv.AddFile(folder, Path.GetFileName(relPath), absPath, string.Empty);
+                            }
+                            catch (System.Exception)
+                            {
+                                // eat error for now
+                            }
                         }
                     }
                 }
@@ -722,8 +729,13 @@ namespace Autodesk.ProcessPower.P3dProjectParts
                 foreach (var relPath in files)
                 {
                     string localRelPath = Path.GetFileName(relPath);
+                    try
                     {
                         srv.AddFile(folder, localRelPath, relPath, string.Empty);
+                    }
+                    catch (System.Exception)
+                    {
+                        // eat error for now
                     }
                 }
             }
