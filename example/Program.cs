@@ -11,17 +11,24 @@ class Program
     static Project Create(PnPProjectPartFactory factory, string template, string folder, PlantProject plant, string description)
     {
         Project templatePrj = factory.CreateInstance();
-        if (!templatePrj.Open(Path.Combine(AppContext.BaseDirectory, "Templates", template)))
-            throw new InvalidOperationException("Cannot open the template " + template);
-        return factory.CreateProject(new CreateProjectSettings
+        try
         {
-            Name = plant.Name,
-            Description = description,
-            ProjectFolder = folder,
-            DrawingFolder = folder,
-            Template = templatePrj,
-            Owner = plant
-        });
+            if (!templatePrj.Open(Path.Combine(AppContext.BaseDirectory, "Templates", template)))
+                throw new InvalidOperationException("Cannot open the template " + template);
+            return factory.CreateProject(new CreateProjectSettings
+            {
+                Name = plant.Name,
+                Description = description,
+                ProjectFolder = folder,
+                DrawingFolder = folder,
+                Template = templatePrj,
+                Owner = plant
+            });
+        }
+        finally
+        {
+            templatePrj.Close();
+        }
     }
 
     static int Main(string[] args)
@@ -40,11 +47,14 @@ class Program
         Project iso = Create(new IsoPartFactory(), Path.Combine("Iso", "Iso.xml"), folder, plant, "Isometric part of " + plant.Name);
         if (created == null || iso == null)
         {
+            created?.Close();
+            iso?.Close();
             Console.Error.WriteLine("Creating the projects failed.");
             return 1;
         }
         Console.WriteLine("Created {0} and {1}", created.ProjectXmlFile, iso.ProjectXmlFile);
         created.Close();
+        iso.Close();
 
         PipingProject opened = (PipingProject)piping.CreateInstance();
         opened.OwnerPlantProject = plant;
@@ -60,6 +70,7 @@ class Program
         Console.WriteLine("Files:");
         foreach (string file in new[] { opened.ProjectXmlFile, opened.DataCacheFile, opened.SymbolAndStyleCacheFile, opened.DefaultConnectorsConfigFile, opened.PipeBendConfigFile })
             Console.WriteLine("  {0} {1}", File.Exists(file) ? "+" : "-", file);
+        opened.Close();
         return 0;
     }
 }
