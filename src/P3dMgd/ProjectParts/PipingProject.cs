@@ -1199,7 +1199,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 				if(rowids.Count == 0)
 					return;
 				
-				string TAG = PnPCommonMgdHelper.BuildNozzleTag(e.TagValue, (long)(rowids.First.Value));
+				string TAG = PnPCommonMgdHelper.BuildNozzleTag(e.TagValue, rowids.First.Value);
 				e.CandidateTagValue = TAG;
 			}
 		}
@@ -3238,7 +3238,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 
 								using(Transaction ta = annoDb.TransactionManager.StartOpenCloseTransaction())
 								{
-									((ta.GetObject(idTargetAnnoPair.Value, OpenMode.ForWrite) as AnnotationStyle) as Style).Name = conflict.Name;
+									(ta.GetObject(idTargetAnnoPair.Value, OpenMode.ForWrite) as AnnotationStyle).Name = conflict.Name;
 									ta.Commit();
 								}
 

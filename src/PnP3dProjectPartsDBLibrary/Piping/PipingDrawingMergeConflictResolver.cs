@@ -34,7 +34,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
     {
       if (m_prj != null)
       {
-        PnPDatabase db = (PnPDatabase)m_prj.DataLinksManager.GetPnPDatabase();
+        PnPDatabase db = m_prj.DataLinksManager.GetPnPDatabase();
 
         foreach (KeyValuePair<int, string> entry in m_nozzleTags)
         {
@@ -66,7 +66,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
         if (conflict.ConflictType == PnPSyncConflictType.AddedOnClient)
         {
           PnPSyncDbId clientId = (PnPSyncDbId)conflict.ClientSyncId;
-          PnPDatabase clientDb = (PnPDatabase)m_prj.DataLinksManager.GetPnPDatabase();
+          PnPDatabase clientDb = m_prj.DataLinksManager.GetPnPDatabase();
           if (clientDb.Tables.Contains(clientId.TableName) &&
             clientDb.Tables[clientId.TableName].IsKindOf("Nozzle"))
           {
