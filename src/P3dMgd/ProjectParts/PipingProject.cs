@@ -113,7 +113,6 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 			string projectCachePath =Path.Combine(projectFolder, "Piping.dcf");
 			string projectSCPTemplateFile = prjTemplate.DefaultConnectorsConfigFile;
 			string projectPipeBendTemplateFile = prjTemplate.PipeBendConfigFile;
-			string projectPipXmlTemplateFile = prjTemplate.ToolPaletteDirectory + "\\" + "AcPpAssetToolCatalog.atc";
 
 			try
 			{
@@ -131,8 +130,6 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 
 				projectTemplatePath = projectFileDest;
 
-				strFile = "Piping.dcfx";
-				projectFileDest = Path.Combine(projectFolder, strFile);
 				strFile = "DefaultConnectorsConfig.xml";
 				projectFileDest = Path.Combine(projectFolder, strFile);
 				File.Copy(projectSCPTemplateFile, projectFileDest, true);
@@ -1199,8 +1196,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 				if(rowids.Count == 0)
 					return;
 				
-				string TAG = PnPCommonMgdHelper.BuildNozzleTag(e.TagValue, rowids.First.Value);
-				e.CandidateTagValue = TAG;
+				e.CandidateTagValue = PnPCommonMgdHelper.BuildNozzleTag(e.TagValue, rowids.First.Value);
 			}
 		}
 
@@ -2201,7 +2197,6 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 			{
 				if(!this.Isloaded())
 					return (ProjectUnitsType.eNone);
-				string strValue = string.Empty;
 				ProjectProperty prp = new ProjectProperty(Project.GENERALCATEGORY, 
 					Project.PROJECTSTANDARDCOLUMN);																			
 				return GetUnitsTypeEnumFromString(GetProjectPropertyValue(prp));
@@ -2780,7 +2775,6 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 		
 		public void CreateSpecItemsFromSpecFolder()
 		{
-			string dir = SpecSheetsDirectory;
 			string []names = System.IO.Directory.GetFiles (SpecSheetsDirectory, "*.pspx");
 			PnPRowIdArray rowids = new PnPRowIdArray ();
 			foreach(string fn in names)
@@ -2950,7 +2944,6 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 		public void CollectEquipmentTemplateFiles(ChangedFiles changes)
 		{
 			DocumentServer svr = OwnerPlantProject.DocumentService;
-			string sProjDir = OwnerPlantProject.ProjectFolderPath;
 			
 			string dir = getProjectDirectoryRelative("ProjectDirectories/EquipmentSnapshotDirectory");
 			if (string.IsNullOrEmpty(dir))

@@ -70,13 +70,11 @@ namespace Autodesk.ProcessPower.P3dProjectParts
     public override string MakeRegistryTag(int rowId, string tableName, string tag)
     {
       //Make tag unique by transforming it.
-      string tempTag = tag;
-
       if (m_db.Tables.Contains(tableName) && m_db.Tables[tableName].IsKindOf("Nozzle"))
       {
-        return (MakeNozzleTag(rowId, tempTag));
+        return (MakeNozzleTag(rowId, tag));
       }
-      return (tempTag);
+      return (tag);
 
     }
 
