@@ -329,7 +329,6 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 			PnPRowIdArray rowids = new PnPRowIdArray ();
 			try 
 			{
-				TransactionManager tm = dwg.TransactionManager;
 				using (Transaction ta = dwg.TransactionManager.StartOpenCloseTransaction()) 
 				{
 					DBDictionary nod = (DBDictionary)ta.GetObject(dwg.NamedObjectsDictionaryId, OpenMode.ForRead);
@@ -1318,9 +1317,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 
 			PnPTable table = database.Tables[TB_LAYERANDCOLOR_GLOBAL_SETTINGS];
 			PnPColumn col1 = table.Columns[CL_AUTOMATE_LAYERANDCOLOR];
-			PnPColumn col2 = table.Columns[CL_CURRENT_SCHEME];
 			bool res = false;
-			string scheme1= string.Empty;
 			if(table.Select().Length != 0)
 			{	
 				if(SetValues(table, null, null, col1, auto) != 0)
