@@ -1002,7 +1002,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
             // LOCAL STYLE Folders (ISOSTYPE)
             //
             bool bNeedUpdate = false; // Ignore errors for now
-            HashSet<string> vaultfodlers = new HashSet<string>();
+            HashSet<string> vaultfolders = new HashSet<string>();
             foreach (var subIsoFolder in Directory.GetDirectories(localIsoDir))
             {
                 if (Directory.GetFiles(subIsoFolder, Constants.IsoStyleConfigXml).Length == 0)
@@ -1014,7 +1014,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
                 var vaultStyleFolder = server.GetDocFolder(vaultTypeFolder);
                 if (vaultStyleFolder != null)
                 {
-                    vaultfodlers.Add(vaultStyleFolder.Name); // Track folders that dont exist locally, but could in vault
+                    vaultfolders.Add(vaultStyleFolder.Name); // Track folders that dont exist locally, but could in vault
                 }
 
                 // 1. iso config files
@@ -1031,7 +1031,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
             if (serverfolder != null)
             {
                 // Additional folders on vault
-                var serverside = server.GetDocFolders(serverfolder).Where(f => !vaultfodlers.Contains(f.Name)).ToArray(); // Don't delete random folders off the vault on release. Only handle the ones we already created
+                var serverside = server.GetDocFolders(serverfolder).Where(f => !vaultfolders.Contains(f.Name)).ToArray(); // Don't delete random folders off the vault on release. Only handle the ones we already created
                 foreach(var folder in serverside)
                 {
                     string vaultTypeFolder = Path.Combine(Constants.IsometricFolderName, folder.Name);

@@ -59,7 +59,7 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 		private const string CL_PROPERTYVALUE = "PropVal";
 		private const string CL_COLORVALUE = "AcCmColVal";
 		private const string SPEC_SINQ_DICT_NOD = "P3dSpecSynqDict";
-		private LayerAndColorSettingsEvent m_enent;
+		private LayerAndColorSettingsEvent m_event;
 		private bool m_hasNewlyAddedProperty;
 		public const string DrawingMode3d = "3d Drawing Node";
 		public const string ProjectMode3d = "3d Project Node";
@@ -75,9 +75,9 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 		private static string TAGREGISTRYNAME = "PnPTagRegistry";
 		private static string NOZZLESTABLE = "Nozzle";
 		private static string NOZZLESTAGCOLUMN = "Tag";
-		private static string ASSERTOWNERSHIPRELNAME = "AssetOwnership";
-		private static string ASSERTOWNERSHIPOWNEDROLE = "Owned";
-		private static string  ASSERTOWNERSHIPOWNERROLE = "Owner";
+		private static string ASSETOWNERSHIPRELNAME = "AssetOwnership";
+		private static string ASSETOWNERSHIPOWNEDROLE = "Owned";
+		private static string  ASSETOWNERSHIPOWNERROLE = "Owner";
 
 		//project metadata
 		internal static string[] s_PipingMetadata = {"ColorSettings", "LayerColorSchemeAssignment", "LayerColorGlobalSettings"};
@@ -91,8 +91,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 
 		public event LayerAndColorSettingsEvent LayerAndColorSettingsHandler
 		{
-			add { m_enent += value; }
-			remove { m_enent -= value; }
+			add { m_event += value; }
+			remove { m_event -= value; }
 		}
 
 		public bool HasNewlyAddedProperty
@@ -1190,8 +1190,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 				&& string.Compare(e.ColumnName, NOZZLESTAGCOLUMN, true) == 0
 				&& string.IsNullOrEmpty (e.TagValue) == false)
 			{
-				PnPRowIdArray rowids = m_dataLinkManager.GetRelatedRowIds(ASSERTOWNERSHIPRELNAME, ASSERTOWNERSHIPOWNEDROLE, 
-					e.RowId, ASSERTOWNERSHIPOWNERROLE);
+				PnPRowIdArray rowids = m_dataLinkManager.GetRelatedRowIds(ASSETOWNERSHIPRELNAME, ASSETOWNERSHIPOWNEDROLE, 
+					e.RowId, ASSETOWNERSHIPOWNERROLE);
 				if(rowids.Count == 0)
 					return;
 				
@@ -1323,8 +1323,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 				if(SetValues(table, null, null, col1, auto) != 0)
 				{
 					// notify 
-					if(m_enent != null)
-						m_enent.Invoke(null, LayerandColorSettingsEventOption.eGlobalSettingsChanged);
+					if(m_event != null)
+						m_event.Invoke(null, LayerandColorSettingsEventOption.eGlobalSettingsChanged);
 					res = true;
 				}
 			}
@@ -1335,8 +1335,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 				table.Rows.Add(row);
 								
 				// notify 
-				if(m_enent != null)
-					m_enent.Invoke(null, LayerandColorSettingsEventOption.eGlobalSettingsChanged);
+				if(m_event != null)
+					m_event.Invoke(null, LayerandColorSettingsEventOption.eGlobalSettingsChanged);
 				res = true;
 			}
 			return res;
@@ -1404,8 +1404,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 				if(SetValues(table, null, null, col1, scheme) > 0)
 				{
 					// notify 
-					if(m_enent != null)
-						m_enent.Invoke(null, LayerandColorSettingsEventOption.eGlobalSettingsChanged);
+					if(m_event != null)
+						m_event.Invoke(null, LayerandColorSettingsEventOption.eGlobalSettingsChanged);
 					res = true;
 				}
 			}
@@ -1418,8 +1418,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 				table.Rows.Add(row);
 								
 				// notify 
-				if(m_enent != null)
-					m_enent.Invoke(null, LayerandColorSettingsEventOption.eGlobalSettingsChanged);
+				if(m_event != null)
+					m_event.Invoke(null, LayerandColorSettingsEventOption.eGlobalSettingsChanged);
 				res = true;
 			}
 			return res;
@@ -1479,8 +1479,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 			if(SetValues(TB_COLOR_SETTINGS, CL_SCHEMENAME, sourceSchemeName, CL_SCHEMENAME, targetSchemeName) == -1)
 				return false;
 
-			if(m_enent != null)
-				m_enent.Invoke(targetSchemeName, LayerandColorSettingsEventOption.eSchemeSettingsChanged);
+			if(m_event != null)
+				m_event.Invoke(targetSchemeName, LayerandColorSettingsEventOption.eSchemeSettingsChanged);
 
 
 			string currentScheme = string.Empty;
@@ -1488,8 +1488,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 			if(string.Equals(sourceSchemeName, currentScheme))
 			{
 				if(SetValues(TB_LAYERANDCOLOR_GLOBAL_SETTINGS, null, null, CL_CURRENT_SCHEME, targetSchemeName) > 0)
-					if(m_enent != null)
-						m_enent.Invoke(null, LayerandColorSettingsEventOption.eGlobalSettingsChanged);
+					if(m_event != null)
+						m_event.Invoke(null, LayerandColorSettingsEventOption.eGlobalSettingsChanged);
 			}
 				
 			return true;
@@ -1515,8 +1515,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 			if(SetValues(TB_LAYERANDCOLOR_ASSIGNMENT, CL_SCHEMENAME, scheme, CL_COLORBY, 
 				colorBy) > 0)
 			{
-				if(m_enent != null)
-					m_enent.Invoke(scheme, LayerandColorSettingsEventOption.eSchemeSettingsChanged);
+				if(m_event != null)
+					m_event.Invoke(scheme, LayerandColorSettingsEventOption.eSchemeSettingsChanged);
 				return true;
 			}
 			return false;
@@ -1536,8 +1536,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 		{
 			int num = SetValues(TB_LAYERANDCOLOR_ASSIGNMENT, CL_SCHEMENAME, scheme, CL_LAYERBY, 
 				layerBy);
-			if(num > 0 && m_enent != null)
-				m_enent.Invoke(scheme, LayerandColorSettingsEventOption.eSchemeSettingsChanged);
+			if(num > 0 && m_event != null)
+				m_event.Invoke(scheme, LayerandColorSettingsEventOption.eSchemeSettingsChanged);
 			if(num == -1)
 				return false;
 			return true;
@@ -1557,8 +1557,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 		{
 			int num = SetValues(TB_LAYERANDCOLOR_ASSIGNMENT, CL_SCHEMENAME, scheme, CL_PSLAYER, 
 				layerBy);
-			if(num > 0 && m_enent != null)
-				m_enent.Invoke(scheme, LayerandColorSettingsEventOption.eSchemeSettingsChanged);
+			if(num > 0 && m_event != null)
+				m_event.Invoke(scheme, LayerandColorSettingsEventOption.eSchemeSettingsChanged);
 			if(num == -1)
 				return false;
 			return true;
@@ -1597,8 +1597,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 					changed = true;
 				}
 			}
-			if(changed && m_enent != null)
-				m_enent.Invoke(scheme, LayerandColorSettingsEventOption.eSchemeSettingsChanged);
+			if(changed && m_event != null)
+				m_event.Invoke(scheme, LayerandColorSettingsEventOption.eSchemeSettingsChanged);
 			return changed;
 		}
 
@@ -1659,8 +1659,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 			string str = System.Convert.ToBase64String(binaryData,0,lst.Count);
 			row[col3] = str;
 			table.Rows.Add(row);
-			if(m_enent != null)
-				m_enent.Invoke(scheme, LayerandColorSettingsEventOption.eSchemeSettingsChanged);
+			if(m_event != null)
+				m_event.Invoke(scheme, LayerandColorSettingsEventOption.eSchemeSettingsChanged);
 			return true;
 		}
 
@@ -1681,8 +1681,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 					res = true;
 				}
 			}
-			if(res && m_enent != null)
-				m_enent.Invoke(scheme, LayerandColorSettingsEventOption.eSchemeSettingsChanged);
+			if(res && m_event != null)
+				m_event.Invoke(scheme, LayerandColorSettingsEventOption.eSchemeSettingsChanged);
 			return res;
 		}
 
@@ -1706,8 +1706,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 			{
 				row.Delete ();
 			}
-			if(m_enent != null)
-				m_enent.Invoke(scheme, LayerandColorSettingsEventOption.eSchemeSettingsChanged);
+			if(m_event != null)
+				m_event.Invoke(scheme, LayerandColorSettingsEventOption.eSchemeSettingsChanged);
 			return true;
 		}
 
@@ -1744,8 +1744,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 					if(string.Equals(sch, scheme) == false)
 					{
 						SetCurrentAutomationScheme(sch);
-						if(m_enent != null)
-							m_enent.Invoke(null, LayerandColorSettingsEventOption.eGlobalSettingsChanged);
+						if(m_event != null)
+							m_event.Invoke(null, LayerandColorSettingsEventOption.eGlobalSettingsChanged);
 						break;
 					}
 				}
@@ -1771,8 +1771,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 					}
 				}
 			}
-            if (m_enent != null)
-                m_enent.Invoke(currentscheme, LayerandColorSettingsEventOption.eSchemeSettingsSaved);
+            if (m_event != null)
+                m_event.Invoke(currentscheme, LayerandColorSettingsEventOption.eSchemeSettingsSaved);
 			return true;
 		}
 
@@ -1931,8 +1931,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 				table.Rows.Add (row);
 			}
 			
-			if(m_enent != null)
-				m_enent.Invoke(targetScheme, LayerandColorSettingsEventOption.eSchemeSettingsChanged);
+			if(m_event != null)
+				m_event.Invoke(targetScheme, LayerandColorSettingsEventOption.eSchemeSettingsChanged);
 			return true;
 		}
 
@@ -2034,8 +2034,8 @@ namespace Autodesk.ProcessPower.P3dProjectParts
 			if (!CreateColorLayerScheme(DEFAULTSCHEMENAME))
 				return false;
 
-            if (m_enent != null)
-                m_enent.Invoke(DEFAULTSCHEMENAME, LayerandColorSettingsEventOption.eSchemeSettingsChanged);
+            if (m_event != null)
+                m_event.Invoke(DEFAULTSCHEMENAME, LayerandColorSettingsEventOption.eSchemeSettingsChanged);
 
             SetCurrentAutomationScheme(DEFAULTSCHEMENAME);
 			return AddDefaultDetailedColors(DEFAULTSCHEMENAME);
